@@ -215,11 +215,10 @@ namespace BeldeNia
                                 case TokenType.Cos:     a = Math.Cos(AngleConversion * numList.Pop()); break;
                                 case TokenType.Sin:     a = Math.Sin(AngleConversion * numList.Pop()); break;
                                 case TokenType.Tan:     a = Math.Tan(AngleConversion * numList.Pop()); break;
-                                // The inverse functions also scale their input, not their result,
-                                // and return radians as Math.Acos does.
-                                case TokenType.Acos:    a = Math.Acos(AngleConversion * numList.Pop()); break;
-                                case TokenType.Asin:    a = Math.Asin(AngleConversion * numList.Pop()); break;
-                                case TokenType.Atan:    a = Math.Atan(AngleConversion * numList.Pop()); break;
+                                // The inverse functions convert their result back: ACOS[0.5] gives 60.
+                                case TokenType.Acos:    a = Math.Acos(numList.Pop()) / AngleConversion; break;
+                                case TokenType.Asin:    a = Math.Asin(numList.Pop()) / AngleConversion; break;
+                                case TokenType.Atan:    a = Math.Atan(numList.Pop()) / AngleConversion; break;
                             }
                             numList.Push(a);
                             break;
@@ -236,9 +235,9 @@ namespace BeldeNia
         bool IsPriority(Token tk1, Token tk2)
         {
             // True means the stacked operator tk2 is output before tk1 is pushed.
-            // Left-associative: equal priority pops, so "8-3-2" is (8-3)-2 = 3. Any
-            // right-associative tk2 (only "**") is always popped, whatever tk1's priority.
-            return tk2.RightAssociative || tk1.Priority <= tk2.Priority;
+            // Left-associative: equal priority pops, so "8-3-2" is (8-3)-2 = 3. A right-associative
+            // tk1 (only "**") pops only higher priorities, so "2**3**2" is 2**(3**2) = 512.
+            return tk1.RightAssociative ? tk1.Priority < tk2.Priority : tk1.Priority <= tk2.Priority;
         }
 
         IDictionary<string, Token> TokenDictionary = new Dictionary<string, Token>
@@ -304,14 +303,15 @@ namespace BeldeNia
                         if (isFirst)
                         {
                             // In number mode, digits and '.' are collected; a leading '-' is
-                            // folded into the literal only right after an operator or "[", so
-                            // "2-3" stays a subtraction while "2*-3" yields the literal "-3".
+                            // folded into the literal only right after an operator, "[" or a
+                            // function's "[", so "2-3" stays a subtraction while "2*-3" yields the
+                            // literal "-3".
                             if (char.IsDigit(tokenChar) || tokenChar == '.')
                             {
                                 builder.Append(tokenChar);
                             }
                             else if (tokenChar == '-' && builder.Length == 0 &&
-                                (lastToken.Family == TokenFamily.Operator || lastToken.Type == TokenType.GroupOpen))
+                                (lastToken.Family == TokenFamily.Operator || lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function))
                             {
                                 builder.Append(tokenChar);
                             }
@@ -326,7 +326,7 @@ namespace BeldeNia
                                         // A minus right after "[" negates the whole next operand,
                                         // so it becomes "-1 *"; this keeps "[-SIN[x]]" working,
                                         // since "-" cannot be glued to a function name.
-                                        if (lastToken.Type == TokenType.GroupOpen) //If groupOpen als -1*
+                                        if (lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function) //If groupOpen als -1*
                                         {
                                             yield return new Token("-1", TokenFamily.Num, (TokenType)Enum.Parse(typeof(TokenType), "Num"));
                                             yield return lastToken = new Token("*", TokenFamily.Operator, TokenType.Multiply);

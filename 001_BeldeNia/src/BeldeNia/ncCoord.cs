@@ -1,0 +1,25 @@
+namespace BeldeNia
+{
+    public class ncCoord
+    {
+        public double X;
+        public double Y;
+        public double Z;
+
+        public ncCoord()
+        {
+        }
+
+        public ncCoord(double x, double y, double z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        public ncCoord Clone()
+        {
+            return new ncCoord(X, Y, Z);
+        }
+    }
+}
