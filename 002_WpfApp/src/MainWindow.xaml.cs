@@ -77,7 +77,7 @@ namespace WpfApp
             if (dlg.ShowDialog() == true)
             {
                 // Parts add to those already shown; Clear STL removes them all.
-                ncView.LoadPart(dlg.FileName);
+                ncView.LoadPart(dlg.FileName, null, true);
             }
         }
 
@@ -105,12 +105,12 @@ namespace WpfApp
             {
                 // These fields hold the last reported position so the jog buttons step from where
                 // the view actually is.
-                x = (double)ncView.GetValue(GarnoRen.ncView.ValueType.X);
-                y = (double)ncView.GetValue(GarnoRen.ncView.ValueType.Y);
-                z = (double)ncView.GetValue(GarnoRen.ncView.ValueType.Z);
-                rot1 = (double)ncView.GetValue(GarnoRen.ncView.ValueType.ROT1);
-                rot2 = (double)ncView.GetValue(GarnoRen.ncView.ValueType.ROT2);
-                tool = (int)ncView.GetValue(GarnoRen.ncView.ValueType.TOOL_ID);
+                x = (double)ncView.GetValue(GarnoRen.ncView.ValueType.CURRENT_X);
+                y = (double)ncView.GetValue(GarnoRen.ncView.ValueType.CURRENT_Y);
+                z = (double)ncView.GetValue(GarnoRen.ncView.ValueType.CURRENT_Z);
+                rot1 = (double)ncView.GetValue(GarnoRen.ncView.ValueType.CURRENT_ROT1);
+                rot2 = (double)ncView.GetValue(GarnoRen.ncView.ValueType.CURRENT_ROT2);
+                tool = (int)ncView.GetValue(GarnoRen.ncView.ValueType.TOOL_NUMBER);
 
                 xLabel.Content = "X=" + x.ToString("0.000", CultureInfo.InvariantCulture);
                 yLabel.Content = "Y=" + y.ToString("0.000", CultureInfo.InvariantCulture);
