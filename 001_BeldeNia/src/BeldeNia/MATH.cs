@@ -323,8 +323,9 @@ namespace BeldeNia
                                     // be a sign, because no digits followed it.
                                     if (builder.ToString() == "-")
                                     {
-                                        // A minus right after "[" negates the whole next operand,
-                                        // so it becomes "-1 *"; this keeps "[-SIN[x]]" working,
+                                        // A minus right after "[" (or a function's "[") negates
+                                        // the whole next operand, so it becomes "-1 *"; this keeps
+                                        // "[-SIN[x]]" working,
                                         // since "-" cannot be glued to a function name.
                                         if (lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function) //If groupOpen als -1*
                                         {

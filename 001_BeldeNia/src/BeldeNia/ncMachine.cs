@@ -100,6 +100,8 @@ namespace BeldeNia
                 return rotary ? new[] { "PlasmaTowerZ2.stl", "PlasmaRotArm.stl", "PlasmaHeadHolder.stl", "PlasmaHead.stl" } : new[] { "PlasmaTowerZ.stl", "PlasmaHeadHolder.stl", "PlasmaHead.stl" };
             if (type.StartsWith("LASER"))
                 return rotary ? new[] { "LaserHeadHolder2.stl", "LaserHead2.stl" } : new[] { "LaserHeadHolder.stl", "LaserHead.stl" };
+            if (type.StartsWith("LATHE"))
+                return new string[0];
             if (type.StartsWith("WATERJET"))
                 return new[] { "WaterJetHeadHolder.stl", "WaterJetHead.stl" };
             string[] table = type.Contains("TABLE") ? new[] { "RoundBedRotArm.stl", "RoundBed.stl" } : new[] { "SquareBed.stl" };
