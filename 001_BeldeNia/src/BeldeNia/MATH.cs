@@ -325,8 +325,8 @@ namespace BeldeNia
                                     {
                                         // A minus right after "[" (or a function's "[") negates
                                         // the whole next operand, so it becomes "-1 *"; this keeps
-                                        // "[-SIN[x]]" working,
-                                        // since "-" cannot be glued to a function name.
+                                        // "[-SIN[x]]" working, since "-" cannot be glued to a
+                                        // function name.
                                         if (lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function) //If groupOpen als -1*
                                         {
                                             yield return new Token("-1", TokenFamily.Num, (TokenType)Enum.Parse(typeof(TokenType), "Num"));
