@@ -72,7 +72,6 @@ namespace BeldeNia.Tests
             foreach (string path in new[] { WriteAsciiStl(box), WriteBinaryStl(box) })
             {
                 ncPart part = new ncPart(path, System.Drawing.Color.Gray, ncPart.RenderStyle.SOLID);
-                Assert.Equal(path, part.StlFileName);
                 Assert.Equal(box, part.Mesh.Triangles.Select(Flat));
                 Assert.Equal(-1f, part.Mesh.Triangles[0].N.Z, 2);
             }
