@@ -15,7 +15,7 @@ namespace BeldeNia
                 double[] s = ToPlane(move.P0, move.Mode);
                 double[] e = ToPlane(move.P, move.Mode);
                 double[] c = ToPlane(move.C, move.Mode);
-                double r = Math.Sqrt((s[0] - c[0]) * (s[0] - c[0]) + (s[1] - c[1]) * (s[1] - c[1]));
+                double r = Radius(move);
                 double a = Math.Atan2(s[1] - c[1], s[0] - c[0]) + pos * Sweep(move);
                 P = FromPlane(c[0] + r * Math.Cos(a), c[1] + r * Math.Sin(a), s[2] * (1 - pos) + e[2] * pos, move.Mode);
             }
@@ -64,13 +64,20 @@ namespace BeldeNia
             {
                 double[] s = ToPlane(move.P0, move.Mode);
                 double[] e = ToPlane(move.P, move.Mode);
-                double[] c = ToPlane(move.C, move.Mode);
-                double arc = Math.Sqrt((s[0] - c[0]) * (s[0] - c[0]) + (s[1] - c[1]) * (s[1] - c[1])) * Sweep(move);
+                double arc = Radius(move) * Sweep(move);
                 length = Math.Sqrt(arc * arc + (e[2] - s[2]) * (e[2] - s[2]));
             }
             else
                 length = Distance(move.P0, move.P);
             return length > 1e-9 ? length : Distance(move.A0, move.A);
+        }
+
+        //distance in the arc plane from the centre to the start
+        internal static double Radius(ncMove move)
+        {
+            double[] s = ToPlane(move.P0, move.Mode);
+            double[] c = ToPlane(move.C, move.Mode);
+            return Math.Sqrt((s[0] - c[0]) * (s[0] - c[0]) + (s[1] - c[1]) * (s[1] - c[1]));
         }
 
         //signed sweep in radians, CCW positive; an arc back to its start is a full turn

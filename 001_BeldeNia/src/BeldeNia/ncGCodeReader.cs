@@ -143,14 +143,13 @@ namespace BeldeNia
         //centre from the I J K offsets, or from the radius (negative: the arc over 180 degrees)
         private static void SetArc(ncMove move, ncCoord offset, double? r)
         {
-            double[] s = ncFcts.ToPlane(move.P0, move.Mode);
             if (r == null)
             {
                 move.C = new ncCoord(move.P0.X + offset.X, move.P0.Y + offset.Y, move.P0.Z + offset.Z);
-                double[] c = ncFcts.ToPlane(move.C, move.Mode);
-                move.R = Math.Sqrt((s[0] - c[0]) * (s[0] - c[0]) + (s[1] - c[1]) * (s[1] - c[1]));
+                move.R = ncFcts.Radius(move);
                 return;
             }
+            double[] s = ncFcts.ToPlane(move.P0, move.Mode);
             double[] e = ncFcts.ToPlane(move.P, move.Mode);
             double du = e[0] - s[0], dv = e[1] - s[1];
             double d = Math.Max(Math.Sqrt(du * du + dv * dv), 1e-12);
