@@ -55,15 +55,15 @@ namespace BeldeNia.Tests
         [Fact]
         public void GCodeModalWordsAndAxes()
         {
-            //no motion mode yet, then G91, then a block with no axis word
+            //G0 at the start, then G91, then a block with no axis word
             List<ncMove> moves = Read("X7\nG0 X10 Y10 T4 S900\nG91 G1 X5 Z-1 F100\nX5\nM3 S100\nF200");
-            Assert.Equal(new[] { 1, 2, 3 }, moves.Select(m => m.Line));
-            Assert.Equal(new[] { 20, 10, -1.0 }, Xyz(moves[2].P));
-            Assert.Equal(new[] { 15, 10, -1.0 }, Xyz(moves[2].P0));
-            Assert.Equal(new[] { ncMove.MoveType.RAPID, ncMove.MoveType.LINE, ncMove.MoveType.LINE }, moves.Select(m => m.Type));
-            Assert.Equal(100, moves[2].F);
-            Assert.Equal(4, moves[2].ToolNb);
-            Assert.Equal(900, moves[2].S);
+            Assert.Equal(new[] { 0, 1, 2, 3 }, moves.Select(m => m.Line));
+            Assert.Equal(new[] { 20, 10, -1.0 }, Xyz(moves[3].P));
+            Assert.Equal(new[] { 15, 10, -1.0 }, Xyz(moves[3].P0));
+            Assert.Equal(new[] { ncMove.MoveType.RAPID, ncMove.MoveType.RAPID, ncMove.MoveType.LINE, ncMove.MoveType.LINE }, moves.Select(m => m.Type));
+            Assert.Equal(100, moves[3].F);
+            Assert.Equal(4, moves[3].ToolNb);
+            Assert.Equal(900, moves[3].S);
 
             ncMachine lathe = Machine(ncMachine.WizardMachType.LATHE_XZ_DIAMETER);
             lathe.Definition.ReferenceShift.XYZ.Z = 100;
@@ -170,19 +170,19 @@ namespace BeldeNia.Tests
             job.EndProcessing += (s, e) => ended.Set();
             job.ProcessKilled += (s, e) => killed.Set();
 
-            job.Text = "G0 X1\nG0 X2\nG0 X3\nG0 X4";
+            job.Text = "G0 X1\nX2\nX3\nX4";
             job.ProcessAsync(mach, true, -1, -1);
             Assert.True(ended.WaitOne(5000));
             List<ncMove> before = job.MoveList;
             Assert.Equal(4, before.Count);
 
-            //only line 2 is replaced; the others stay and the times are computed again
-            job.Text = "\nG0 X20\nG0 X30\n";
+            //only line 2 is replaced, with the lines around it blanked; the others stay and the times are computed again
+            job.Text = "\n\nX30\n";
             job.ProcessAsync(mach, true, 2, 2);
             Assert.True(ended.WaitOne(5000));
             Assert.Equal(new[] { 1, 2, 30, 4.0 }, job.MoveList.Select(m => m.P.X));
             Assert.Same(before[3], job.MoveList[3]);
-            Assert.Equal(13 / 10000.0, job.MoveList[3].ProgressTime, 9);
+            Assert.Equal(33 / 10000.0, job.MoveList[3].ProgressTime, 9);
             Assert.Equal(1, job.MoveList[3].Progress);
 
             //an endless loop: KillFileProcessing ends it, keeping the moves made so far

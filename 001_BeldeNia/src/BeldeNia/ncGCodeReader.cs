@@ -50,7 +50,8 @@ namespace BeldeNia
             ncCoord p = Def.HomePosXYZ.Clone();
             ncCoord a = Def.HomePosABC.Clone();
             ncCoord shift = Def.ReferenceShift.XYZ;
-            int motion = -1;
+            //G0 at the start, as on a control at power-on
+            int motion = 0;
             ncMove.MoveMode plane = ncMove.MoveMode.XY;
             bool incremental = false;
             double f = 0, s = 0;
@@ -121,7 +122,7 @@ namespace BeldeNia
                     }
                 }
 
-                if (motion >= 0 && (axis || (motion >= 2 && arc)))
+                if (axis || (motion >= 2 && arc))
                 {
                     ncMove move = new ncMove(Def) { Line = line, Type = (ncMove.MoveType)(motion + 1), Mode = plane, ToolNb = tool, P0 = p, P = np, A0 = a, A = na, F = f, S = s };
                     if (motion >= 2)
