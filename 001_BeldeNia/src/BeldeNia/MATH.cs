@@ -323,18 +323,21 @@ namespace BeldeNia
                                     // be a sign, because no digits followed it.
                                     if (builder.ToString() == "-")
                                     {
-                                        // A minus right after "[" (or a function's "[") negates
-                                        // the whole next operand, so it becomes "-1 *"; this keeps
-                                        // "[-SIN[x]]" working, since "-" cannot be glued to a
-                                        // function name.
-                                        if (lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function) //If groupOpen als -1*
+                                        // A minus right after "[", a function's "[" or an
+                                        // operator negates the whole next operand, so it becomes
+                                        // "-1 *", bound like "**" so that it pops nothing; this
+                                        // keeps "[-SIN[x]]" and "2*-[3]" working, since "-"
+                                        // cannot be glued to a function name or a bracket.
+                                        if (lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function ||
+                                            (lastToken.Family == TokenFamily.Operator && lastToken.Value != "")) //If groupOpen als -1*
                                         {
                                             yield return new Token("-1", TokenFamily.Num, (TokenType)Enum.Parse(typeof(TokenType), "Num"));
-                                            yield return lastToken = new Token("*", TokenFamily.Operator, TokenType.Multiply);
+                                            yield return lastToken = new Token("*", TokenFamily.Operator, TokenType.Multiply, 5, true);
                                         }
                                         else //else write it as negative
                                         {
-                                            // Otherwise the minus is emitted as a plain
+                                            // At the start of the expression (the seed operator
+                                            // has no text) the minus is emitted as a plain
                                             // subtraction operator; Solve treats it as negation
                                             // when fewer than two values are on the stack.
                                             yield return lastToken = TokenDictionary["-"];
