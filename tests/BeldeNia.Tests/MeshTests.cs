@@ -69,7 +69,9 @@ namespace BeldeNia.Tests
         public void AsciiAndBinaryStlLoadThroughNcPart()
         {
             List<float[]> box = Box();
-            foreach (string path in new[] { WriteAsciiStl(box), WriteBinaryStl(box) })
+            string blankLine = WriteAsciiStl(box);
+            File.AppendAllText(blankLine, "\n\n");
+            foreach (string path in new[] { WriteAsciiStl(box), WriteBinaryStl(box), blankLine })
             {
                 ncPart part = new ncPart(path, System.Drawing.Color.Gray, ncPart.RenderStyle.SOLID);
                 Assert.Equal(box, part.Mesh.Triangles.Select(Flat));
@@ -97,6 +99,20 @@ namespace BeldeNia.Tests
             float[] expected = { 9.5f, 4, 5, 9.5f, 0, 5, 10.5f, 4, 5 };
             for (int i = 0; i < 9; i++)
                 Assert.Equal(expected[i], placed[i], 4);
+        }
+
+        [Fact]
+        public void RevolvedArcsSweepTheirOwnWay()
+        {
+            //a quarter arc from radius 1 on the axis origin, CCW up the axis or CW down it, gives a half sphere
+            foreach (ncProfile.ProfileType type in new[] { ncProfile.ProfileType.ArcCCWTo, ncProfile.ProfileType.ArcCWTo })
+            {
+                float side = type == ncProfile.ProfileType.ArcCCWTo ? 1 : -1;
+                List<ncProfile> profile = new List<ncProfile> { new ncProfile { P = new ncCoord(1, 0, 0) }, new ncProfile { Type = type, P = new ncCoord(0, side, 0) } };
+                MESH.TriMesh mesh = new MESH.TriMesh();
+                MESH.Revolve(profile, ref mesh, 2, 0.5f, 0.1f);
+                Assert.All(mesh.Triangles.SelectMany(t => new[] { t.V0, t.V1, t.V2 }), v => Assert.True(v.Z * side >= -0.0001f));
+            }
         }
 
         [Fact]

@@ -824,7 +824,7 @@ namespace BeldeNia.View
                 if (File.Exists(stlpath))
                 {
                     // check if file has binary chars
-                    if (File.ReadAllText(stlpath).Any(ch => char.IsControl(ch) && ch != '\r' && ch != '\n'))
+                    if (File.ReadAllText(stlpath).Any(ch => char.IsControl(ch) && ch != '\r' && ch != '\n' && ch != '\t'))
                     {
                         using (BinaryReader br = new BinaryReader(File.OpenRead(stlpath), System.Text.Encoding.ASCII))
                         {
@@ -917,46 +917,50 @@ namespace BeldeNia.View
                 // if no binary triangle load ASCII
                 if (!part.Triangles.Any())
                 {
-                    StreamReader file = new StreamReader(stlpath);
-                    Triangle nt = new Triangle();
-                    while (file.Peek() >= 0)
+                    using (StreamReader file = new StreamReader(stlpath))
                     {
-                        string[] profstr = file.ReadLine().Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                        if (profstr[0] == "facet" && profstr[1] == "normal")
+                        Triangle nt = new Triangle();
+                        while (file.Peek() >= 0)
                         {
-                            nt = new Triangle();
-                            nt.N[0] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                            nt.N[1] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
-                            nt.N[2] = float.Parse(profstr[4], System.Globalization.CultureInfo.InvariantCulture);
-                            // "facet normal" starts a new triangle and resets the vertex count.
-                            // The third "vertex" line completes the triangle.
-                            cnt = 0;
-                        }
-                        if (profstr[0] == "vertex")
-                        {
-                            if (cnt == 0)
+                            string[] profstr = file.ReadLine().Split(new string[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries);
+                            if (profstr.Length == 0)
+                                continue;
+                            if (profstr[0] == "facet" && profstr[1] == "normal")
                             {
-                                nt.V0[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.V0[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.V0[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
-                                cnt++;
-                            }
-                            else if (cnt == 1)
-                            {
-                                nt.V1[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.V1[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.V1[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
-                                cnt++;
-                            }
-                            else if (cnt == 2)
-                            {
-                                nt.V2[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.V2[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.V2[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
-                                cnt++;
-                                nt.ComputeProperties();
-                                part.Triangles.Add(nt);
+                                nt = new Triangle();
+                                nt.N[0] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
+                                nt.N[1] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                nt.N[2] = float.Parse(profstr[4], System.Globalization.CultureInfo.InvariantCulture);
+                                // "facet normal" starts a new triangle and resets the vertex count.
+                                // The third "vertex" line completes the triangle.
                                 cnt = 0;
+                            }
+                            if (profstr[0] == "vertex")
+                            {
+                                if (cnt == 0)
+                                {
+                                    nt.V0[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V0[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V0[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                    cnt++;
+                                }
+                                else if (cnt == 1)
+                                {
+                                    nt.V1[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V1[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V1[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                    cnt++;
+                                }
+                                else if (cnt == 2)
+                                {
+                                    nt.V2[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V2[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V2[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                    cnt++;
+                                    nt.ComputeProperties();
+                                    part.Triangles.Add(nt);
+                                    cnt = 0;
+                                }
                             }
                         }
                     }
@@ -967,7 +971,7 @@ namespace BeldeNia.View
                     part.ComputeEdges();
 
                 // scale
-                if (Math.Abs(pos.Scale.X * pos.Scale.Y * pos.Scale.Z - 1) > 0.0001)
+                if (Math.Abs(pos.Scale.X - 1) + Math.Abs(pos.Scale.Y - 1) + Math.Abs(pos.Scale.Z - 1) > 0.0001)
                     MESH.Scale(ref part, (float)pos.Scale.X, (float)pos.Scale.Y, (float)pos.Scale.Z);
 
                 // rotate
@@ -1024,14 +1028,17 @@ namespace BeldeNia.View
 
             float sa = (float)Math.Atan2(v[1] - c[1], v[0] - c[0]);
             float ea = (float)Math.Atan2(w[1] - c[1], w[0] - c[0]);
-            // The two angles are brought into one 2*pi range so that ea-sa has the sign and size
-            // of the sweep: (-2*pi, 0] for CCW, [0, 2*pi) for CW.
+            // The two angles are brought into one 2*pi range, (-2*pi, 0] for CCW, [0, 2*pi) for
+            // CW, then the end is moved by a turn where needed so that ea-sa has the sign and
+            // size of the sweep: positive for CCW, negative for CW.
             if (counter)
             {
                 if (sa > 0)
                     sa -= 2 * (float)Math.PI;
                 if (ea > 0)
                     ea -= 2 * (float)Math.PI;
+                if (ea < sa)
+                    ea += 2 * (float)Math.PI;
             }
             else
             {
@@ -1039,6 +1046,8 @@ namespace BeldeNia.View
                     sa += 2 * (float)Math.PI;
                 if (ea < 0)
                     ea += 2 * (float)Math.PI;
+                if (ea > sa)
+                    ea -= 2 * (float)Math.PI;
             }
             // Equal angles mean start and end are the same point, so a full circle is made.
             if (sa == ea) // only if points are the same
