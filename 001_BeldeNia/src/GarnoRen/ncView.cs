@@ -663,8 +663,10 @@ namespace GarnoRen
                     }
 
                     XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                    Mach = (ncMachine)deserialiser.Deserialize(XmlReader.Create(reader, settings));
-                    reader.Close();
+                    using (reader)
+                    {
+                        Mach = (ncMachine)deserialiser.Deserialize(XmlReader.Create(reader, settings));
+                    }
 
                     foreach (var ele in Mach.Kin.Elements)
                     {
@@ -736,10 +738,11 @@ namespace GarnoRen
                 try
                 {
                     XmlSerializer serialiser = new XmlSerializer(typeof(List<ncTool>));
-                    StreamReader reader = new StreamReader(CustomToolDbFile);
-                    XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                    ToolDb = (List<ncTool>)serialiser.Deserialize(XmlReader.Create(reader, settings));
-                    reader.Close();
+                    using (StreamReader reader = new StreamReader(CustomToolDbFile))
+                    {
+                        XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
+                        ToolDb = (List<ncTool>)serialiser.Deserialize(XmlReader.Create(reader, settings));
+                    }
                 }
                 catch
                 {
