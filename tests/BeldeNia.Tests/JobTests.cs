@@ -189,7 +189,7 @@ namespace BeldeNia.Tests
             string endless = "G0 X5\nWHILE [1 EQ 1] DO 1\n#1 = #1 + 1\nEND 1";
             job.Text = endless;
             job.ProcessAsync(mach, true, -1, -1);
-            Thread.Sleep(100);
+            Thread.Sleep(1000);
             Assert.Equal(ncJob.LoadState.Parsing, job.State);
             job.State = ncJob.LoadState.Killed;
             Assert.True(killed.WaitOne(5000));
