@@ -99,20 +99,19 @@ namespace BeldeNia
             List<Token> tokenList = Tokenize(exp).ToList();
             tokenList = ShuntingYard(tokenList).ToList();
             Stack<double> numList = new Stack<double>();
-            bool IsNumeric;
             foreach (var item in tokenList)
             {
                 switch (item.Family)
                 {
                     case TokenFamily.Num:
                         // Parsing uses invariant culture, so '.' is always the decimal separator.
-                        IsNumeric = Double.TryParse(item.Value, NbStyle, Culture, out a); if (!IsNumeric) {  return 0; }
+                        if (!Double.TryParse(item.Value, NbStyle, Culture, out a)) { return 0; }
                         numList.Push(a);
                         break;
                     case TokenFamily.Operator:
                         // With fewer than two values, "-" is unary: a single value is negated, so
                         // "[-]" patterns like "-[2]" give -2. With an empty stack Pop throws.
-                        if (numList.Count<double>() >= 2)
+                        if (numList.Count >= 2)
                         {
                             double num1 = numList.Pop();
                             // num2 is the left operand because it was pushed first; e.g. "7-2"
@@ -197,7 +196,7 @@ namespace BeldeNia
                         numList.Push(a);
                         break;
                     case TokenFamily.Function:
-                        if (numList.Count<double>() >= 1)
+                        if (numList.Count >= 1)
                         {
                             switch (item.Type)
                             {
@@ -331,7 +330,7 @@ namespace BeldeNia
                                         if (lastToken.Type == TokenType.GroupOpen || lastToken.Family == TokenFamily.Function ||
                                             (lastToken.Family == TokenFamily.Operator && lastToken.Value != "")) //If groupOpen als -1*
                                         {
-                                            yield return new Token("-1", TokenFamily.Num, (TokenType)Enum.Parse(typeof(TokenType), "Num"));
+                                            yield return new Token("-1", TokenFamily.Num, TokenType.Num);
                                             yield return lastToken = new Token("*", TokenFamily.Operator, TokenType.Multiply, 5, true);
                                         }
                                         else //else write it as negative
@@ -346,7 +345,7 @@ namespace BeldeNia
                                     }
                                     else
                                     {
-                                        yield return lastToken = new Token(builder.ToString(), TokenFamily.Num, (TokenType)Enum.Parse(typeof(TokenType), "Num"));
+                                        yield return lastToken = new Token(builder.ToString(), TokenFamily.Num, TokenType.Num);
                                         builder.Clear();
                                     }
                                 }
@@ -400,7 +399,7 @@ namespace BeldeNia
                 {
                     if (isFirst)
                     {
-                        yield return new Token(builder.ToString(), TokenFamily.Num, (TokenType)Enum.Parse(typeof(TokenType), "Num"));
+                        yield return new Token(builder.ToString(), TokenFamily.Num, TokenType.Num);
                     }
                     else
                     {
