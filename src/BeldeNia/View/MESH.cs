@@ -2,7 +2,6 @@ using KD;
 using KdTreeMath;
 using OpenTK;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -38,7 +37,7 @@ namespace BeldeNia.View
                 // cos of the threshold angle
                 float costh = 0.8f;
 
-                // normals of the potential neighobour triangles
+                // normals of the potential neighbour triangles
                 float[,,] N = new float[3, 6 * Triangles.Count(), 2];
 
                 // build a 3D tree (KD-tree library)
@@ -50,11 +49,11 @@ namespace BeldeNia.View
                 {
                     // check first edge
                     // midpoint of current edge
-                    float V0x = (float)((Triangles[counter].V0[0] + Triangles[counter].V1[0]) / 2);
+                    float V0x = (Triangles[counter].V0[0] + Triangles[counter].V1[0]) / 2;
                     // Matching uses midpoints, so two edges with the same midpoint but different
                     // endpoints would also be taken as one.
-                    float V0y = (float)((Triangles[counter].V0[1] + Triangles[counter].V1[1]) / 2);
-                    float V0z = (float)((Triangles[counter].V0[2] + Triangles[counter].V1[2]) / 2);
+                    float V0y = (Triangles[counter].V0[1] + Triangles[counter].V1[1]) / 2;
+                    float V0z = (Triangles[counter].V0[2] + Triangles[counter].V1[2]) / 2;
 
                     // search if current edge already exists
                     KdTreeNode<float, int>[] nodesV0 = tree.RadialSearch(new float[] { V0x, V0y, V0z }, 0.000001f);
@@ -98,10 +97,10 @@ namespace BeldeNia.View
                         // if the angle to the neighbour triangle is sharp, add this edge
                         if (Math.Abs(costest) < costh)
                         {
-                            Edge prof = new Edge();
-                            prof.V0 = new Vector3((float)Triangles[counter].V0[0], (float)Triangles[counter].V0[1], (float)Triangles[counter].V0[2]);
-                            prof.V1 = new Vector3((float)Triangles[counter].V1[0], (float)Triangles[counter].V1[1], (float)Triangles[counter].V1[2]);
-                            Edges.Add(prof);
+                            Edge edg = new Edge();
+                            edg.V0 = Triangles[counter].V0;
+                            edg.V1 = Triangles[counter].V1;
+                            Edges.Add(edg);
                         }
                     }
                     // in case it does not
@@ -120,9 +119,9 @@ namespace BeldeNia.View
 
                     // check second edge
                     // midpoint of current edge
-                    float V1x = (float)((Triangles[counter].V1[0] + Triangles[counter].V2[0]) / 2);
-                    float V1y = (float)((Triangles[counter].V1[1] + Triangles[counter].V2[1]) / 2);
-                    float V1z = (float)((Triangles[counter].V1[2] + Triangles[counter].V2[2]) / 2);
+                    float V1x = (Triangles[counter].V1[0] + Triangles[counter].V2[0]) / 2;
+                    float V1y = (Triangles[counter].V1[1] + Triangles[counter].V2[1]) / 2;
+                    float V1z = (Triangles[counter].V1[2] + Triangles[counter].V2[2]) / 2;
 
                     // search if current edge already exists
                     KdTreeNode<float, int>[] nodesV1 = tree.RadialSearch(new float[] { V1x, V1y, V1z }, 0.000001f);
@@ -161,10 +160,10 @@ namespace BeldeNia.View
                         // if the angle to the neighbour triangle is sharp, add this edge
                         if (Math.Abs(costest) < costh)
                         {
-                            Edge prof = new Edge();
-                            prof.V0 = new Vector3((float)Triangles[counter].V1[0], (float)Triangles[counter].V1[1], (float)Triangles[counter].V1[2]);
-                            prof.V1 = new Vector3((float)Triangles[counter].V2[0], (float)Triangles[counter].V2[1], (float)Triangles[counter].V2[2]);
-                            Edges.Add(prof);
+                            Edge edg = new Edge();
+                            edg.V0 = Triangles[counter].V1;
+                            edg.V1 = Triangles[counter].V2;
+                            Edges.Add(edg);
                         }
                     }
                     // in case it does not
@@ -182,9 +181,9 @@ namespace BeldeNia.View
 
                     // check third edge
                     // midpoint of current edge
-                    float V2x = (float)((Triangles[counter].V2[0] + Triangles[counter].V0[0]) / 2);
-                    float V2y = (float)((Triangles[counter].V2[1] + Triangles[counter].V0[1]) / 2);
-                    float V2z = (float)((Triangles[counter].V2[2] + Triangles[counter].V0[2]) / 2);
+                    float V2x = (Triangles[counter].V2[0] + Triangles[counter].V0[0]) / 2;
+                    float V2y = (Triangles[counter].V2[1] + Triangles[counter].V0[1]) / 2;
+                    float V2z = (Triangles[counter].V2[2] + Triangles[counter].V0[2]) / 2;
 
                     // search if current edge already exists
                     KdTreeNode<float, int>[] nodesV2 = tree.RadialSearch(new float[] { V2x, V2y, V2z }, 0.000001f);
@@ -223,10 +222,10 @@ namespace BeldeNia.View
                         // if the angle to the neighbour triangle is sharp, add this edge
                         if (Math.Abs(costest) < costh)
                         {
-                            Edge prof = new Edge();
-                            prof.V0 = new Vector3((float)Triangles[counter].V0[0], (float)Triangles[counter].V0[1], (float)Triangles[counter].V0[2]);
-                            prof.V1 = new Vector3((float)Triangles[counter].V2[0], (float)Triangles[counter].V2[1], (float)Triangles[counter].V2[2]);
-                            Edges.Add(prof);
+                            Edge edg = new Edge();
+                            edg.V0 = Triangles[counter].V0;
+                            edg.V1 = Triangles[counter].V2;
+                            Edges.Add(edg);
                         }
                     }
                     // in case it does not
@@ -248,28 +247,28 @@ namespace BeldeNia.View
                     // add edge without neighbour triangle
                     if (edgedraw[3 * counter + 0])
                     {
-                        Edge prof = new Edge();
-                        prof.V0 = new Vector3((float)Triangles[counter].V0[0], (float)Triangles[counter].V0[1], (float)Triangles[counter].V0[2]);
-                        prof.V1 = new Vector3((float)Triangles[counter].V1[0], (float)Triangles[counter].V1[1], (float)Triangles[counter].V1[2]);
-                        Edges.Add(prof);
+                        Edge edg = new Edge();
+                        edg.V0 = Triangles[counter].V0;
+                        edg.V1 = Triangles[counter].V1;
+                        Edges.Add(edg);
                     }
 
                     // add edge without neighbour triangle
                     if (edgedraw[3 * counter + 1])
                     {
-                        Edge prof = new Edge();
-                        prof.V0 = new Vector3((float)Triangles[counter].V1[0], (float)Triangles[counter].V1[1], (float)Triangles[counter].V1[2]);
-                        prof.V1 = new Vector3((float)Triangles[counter].V2[0], (float)Triangles[counter].V2[1], (float)Triangles[counter].V2[2]);
-                        Edges.Add(prof);
+                        Edge edg = new Edge();
+                        edg.V0 = Triangles[counter].V1;
+                        edg.V1 = Triangles[counter].V2;
+                        Edges.Add(edg);
                     }
 
                     // add edge without neighbour triangle
                     if (edgedraw[3 * counter + 2])
                     {
-                        Edge prof = new Edge();
-                        prof.V0 = new Vector3((float)Triangles[counter].V0[0], (float)Triangles[counter].V0[1], (float)Triangles[counter].V0[2]);
-                        prof.V1 = new Vector3((float)Triangles[counter].V2[0], (float)Triangles[counter].V2[1], (float)Triangles[counter].V2[2]);
-                        Edges.Add(prof);
+                        Edge edg = new Edge();
+                        edg.V0 = Triangles[counter].V0;
+                        edg.V1 = Triangles[counter].V2;
+                        Edges.Add(edg);
                     }
                 }
             }
@@ -302,20 +301,20 @@ namespace BeldeNia.View
             /// </summary>
             internal void ComputeProperties()
             {
-                Vector3 u = new Vector3((float)(V1[0] - V0[0]), (float)(V1[1] - V0[1]), (float)(V1[2] - V0[2]));
-                Vector3 v = new Vector3((float)(V2[0] - V0[0]), (float)(V2[1] - V0[1]), (float)(V2[2] - V0[2]));
+                Vector3 u = V1 - V0;
+                Vector3 v = V2 - V0;
                 N = Vector3.Cross(u, v);
                 N.NormalizeFast();
             }
 
             internal void ComputeMinMax()
             {
-                Min[0] = Math.Min(Math.Min((float)V0[0], (float)V1[0]), (float)V2[0]);
-                Min[1] = Math.Min(Math.Min((float)V0[1], (float)V1[1]), (float)V2[1]);
-                Min[2] = Math.Min(Math.Min((float)V0[2], (float)V1[2]), (float)V2[2]);
-                Max[0] = Math.Max(Math.Max((float)V0[0], (float)V1[0]), (float)V2[0]);
-                Max[1] = Math.Max(Math.Max((float)V0[1], (float)V1[1]), (float)V2[1]);
-                Max[2] = Math.Max(Math.Max((float)V0[2], (float)V1[2]), (float)V2[2]);
+                Min[0] = Math.Min(Math.Min(V0[0], V1[0]), V2[0]);
+                Min[1] = Math.Min(Math.Min(V0[1], V1[1]), V2[1]);
+                Min[2] = Math.Min(Math.Min(V0[2], V1[2]), V2[2]);
+                Max[0] = Math.Max(Math.Max(V0[0], V1[0]), V2[0]);
+                Max[1] = Math.Max(Math.Max(V0[1], V1[1]), V2[1]);
+                Max[2] = Math.Max(Math.Max(V0[2], V1[2]), V2[2]);
             }
         }
 
@@ -369,9 +368,9 @@ namespace BeldeNia.View
                         if (p[current+0].P.X > 0.000001)
                         {
                             Triangle tri = new Triangle();
-                            tri.V0 = new Vector3((float)p00[0], (float)p00[1], (float)p00[2]);
-                            tri.V1 = new Vector3((float)p01[0], (float)p01[1], (float)p01[2]);
-                            tri.V2 = new Vector3((float)p10[0], (float)p10[1], (float)p10[2]);
+                            tri.V0 = p00;
+                            tri.V1 = p01;
+                            tri.V2 = p10;
                             // ComputeProperties below recomputes N from the same vertices.
                             tri.N = Vector3.Cross(p01 - p00, p10 - p00);
                             tri.N.NormalizeFast();
@@ -381,9 +380,9 @@ namespace BeldeNia.View
                         if (p[current+1].P.X > 0.000001)
                         {
                             Triangle tri = new Triangle();
-                            tri.V0 = new Vector3((float)p00[0], (float)p00[1], (float)p00[2]);
-                            tri.V1 = new Vector3((float)p10[0], (float)p10[1], (float)p10[2]);
-                            tri.V2 = new Vector3((float)p11[0], (float)p11[1], (float)p11[2]);
+                            tri.V0 = p00;
+                            tri.V1 = p10;
+                            tri.V2 = p11;
                             tri.N = Vector3.Cross(p10 - p00, p11 - p00);
                             tri.N.NormalizeFast();
                             tri.ComputeProperties();
@@ -434,9 +433,9 @@ namespace BeldeNia.View
                             if (p[current + 0].P.X > 0.000001 || a != 0)
                             {
                                 Triangle tri = new Triangle();
-                                tri.V0 = new Vector3((float)p00[0], (float)p00[1], (float)p00[2]);
-                                tri.V1 = new Vector3((float)p01[0], (float)p01[1], (float)p01[2]);
-                                tri.V2 = new Vector3((float)p10[0], (float)p10[1], (float)p10[2]);
+                                tri.V0 = p00;
+                                tri.V1 = p01;
+                                tri.V2 = p10;
                                 tri.N = Vector3.Cross(p01 - p00, p10 - p00);
                                 tri.N.NormalizeFast();
                                 tri.ComputeProperties();
@@ -446,9 +445,9 @@ namespace BeldeNia.View
                             if (p[current + 1].P.X > 0.000001 || a != points.GetLength(0) - 2)
                             {
                                 Triangle tri = new Triangle();
-                                tri.V0 = new Vector3((float)p00[0], (float)p00[1], (float)p00[2]);
-                                tri.V1 = new Vector3((float)p10[0], (float)p10[1], (float)p10[2]);
-                                tri.V2 = new Vector3((float)p11[0], (float)p11[1], (float)p11[2]);
+                                tri.V0 = p00;
+                                tri.V1 = p10;
+                                tri.V2 = p11;
                                 tri.N = Vector3.Cross(p10 - p00, p11 - p00);
                                 tri.N.NormalizeFast();
                                 tri.ComputeProperties();
@@ -498,8 +497,8 @@ namespace BeldeNia.View
 
                     // add edge
                     Edge edg = new Edge();
-                    edg.V0 = new Vector3((float)p00[0], (float)p00[1], (float)p00[2]);
-                    edg.V1 = new Vector3((float)p01[0], (float)p01[1], (float)p01[2]);
+                    edg.V0 = p00;
+                    edg.V1 = p01;
                     tmesh.Edges.Add(edg);
                 }
             }
@@ -845,7 +844,7 @@ namespace BeldeNia.View
                                     pt.V1 = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                                     pt.V2 = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                                     pt.ComputeProperties();
-                                    BitArray ba = new BitArray(BitConverter.GetBytes(br.ReadUInt16()));
+                                    br.ReadUInt16();
                                     part.Triangles.Add(pt);
                                 }
                                 catch
@@ -899,7 +898,7 @@ namespace BeldeNia.View
                                                 pt.V1 = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                                                 pt.V2 = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                                                 pt.ComputeProperties();
-                                                var ba = new BitArray(BitConverter.GetBytes(br.ReadUInt16()));
+                                                br.ReadUInt16();
                                                 part.Triangles.Add(pt);
                                             }
                                             catch
@@ -922,40 +921,40 @@ namespace BeldeNia.View
                         Triangle nt = new Triangle();
                         while (file.Peek() >= 0)
                         {
-                            string[] profstr = file.ReadLine().Split(new string[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries);
-                            if (profstr.Length == 0)
+                            string[] words = file.ReadLine().Split(new string[] { " ", "\t" }, StringSplitOptions.RemoveEmptyEntries);
+                            if (words.Length == 0)
                                 continue;
-                            if (profstr[0] == "facet" && profstr[1] == "normal")
+                            if (words[0] == "facet" && words[1] == "normal")
                             {
                                 nt = new Triangle();
-                                nt.N[0] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.N[1] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
-                                nt.N[2] = float.Parse(profstr[4], System.Globalization.CultureInfo.InvariantCulture);
+                                nt.N[0] = float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture);
+                                nt.N[1] = float.Parse(words[3], System.Globalization.CultureInfo.InvariantCulture);
+                                nt.N[2] = float.Parse(words[4], System.Globalization.CultureInfo.InvariantCulture);
                                 // "facet normal" starts a new triangle and resets the vertex count.
                                 // The third "vertex" line completes the triangle.
                                 cnt = 0;
                             }
-                            if (profstr[0] == "vertex")
+                            if (words[0] == "vertex")
                             {
                                 if (cnt == 0)
                                 {
-                                    nt.V0[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
-                                    nt.V0[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                    nt.V0[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V0[0] = float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V0[1] = float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V0[2] = float.Parse(words[3], System.Globalization.CultureInfo.InvariantCulture);
                                     cnt++;
                                 }
                                 else if (cnt == 1)
                                 {
-                                    nt.V1[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
-                                    nt.V1[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                    nt.V1[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V1[0] = float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V1[1] = float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V1[2] = float.Parse(words[3], System.Globalization.CultureInfo.InvariantCulture);
                                     cnt++;
                                 }
                                 else if (cnt == 2)
                                 {
-                                    nt.V2[0] = float.Parse(profstr[1], System.Globalization.CultureInfo.InvariantCulture);
-                                    nt.V2[1] = float.Parse(profstr[2], System.Globalization.CultureInfo.InvariantCulture);
-                                    nt.V2[2] = float.Parse(profstr[3], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V2[0] = float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V2[1] = float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture);
+                                    nt.V2[2] = float.Parse(words[3], System.Globalization.CultureInfo.InvariantCulture);
                                     cnt++;
                                     nt.ComputeProperties();
                                     part.Triangles.Add(nt);
@@ -966,7 +965,7 @@ namespace BeldeNia.View
                     }
                 }
 
-                // compute edges to save performance on pars with less polygons
+                // compute edges to save performance on parts with less polygons
                 if (part.Triangles.Count() < 100000)
                     part.ComputeEdges();
 
@@ -1023,7 +1022,7 @@ namespace BeldeNia.View
         /// </summary>
         private static float[,] ArcSegmentation2D(Vector3 c, Vector3 v, Vector3 w, bool counter, float da)
         {
-            Vector3 u = new Vector3((float)(v[0]), (float)(v[1]), 0.0f) - new Vector3((float)(c[0]), (float)(c[1]), 0.0f);
+            Vector3 u = new Vector3(v[0], v[1], 0.0f) - new Vector3(c[0], c[1], 0.0f);
             float radius = u.Length;
 
             float sa = (float)Math.Atan2(v[1] - c[1], v[0] - c[0]);
