@@ -545,27 +545,27 @@ namespace GarnoRen
             if (DesignerProperties.GetIsInDesignMode(this))
             {
                 Rect rect = new Rect(0, 0, RenderSize.Width, RenderSize.Height);
-                LinearGradientBrush solidColorBrush = new LinearGradientBrush(BackGroundColorTop, BackGroundColorBot, 90.0);
-                drawingContext.DrawRectangle(solidColorBrush, null, rect);
+                LinearGradientBrush gradientBrush = new LinearGradientBrush(BackGroundColorTop, BackGroundColorBot, 90.0);
+                drawingContext.DrawRectangle(gradientBrush, null, rect);
 
                 // Modifier la taille du texte "ncView" (texte en plus grand)
-                double fullcoeff = Math.Min(RenderSize.Width, RenderSize.Height) / 10;
+                double textSize = Math.Min(RenderSize.Width, RenderSize.Height) / 10;
 
                 // Calculer la luminance des couleurs de fond
-                double luminanceTop = (0.2126 * BackGroundColorBot.R / 255.0) + (0.7152 * BackGroundColorBot.G / 255.0) + (0.0722 * BackGroundColorBot.B / 255.0);
-                luminanceTop += (0.2126 * BackGroundColorTop.R / 255.0) + (0.7152 * BackGroundColorTop.G / 255.0) + (0.0722 * BackGroundColorTop.B / 255.0);
-                luminanceTop *= 0.5;
+                double luminance = (0.2126 * BackGroundColorBot.R / 255.0) + (0.7152 * BackGroundColorBot.G / 255.0) + (0.0722 * BackGroundColorBot.B / 255.0);
+                luminance += (0.2126 * BackGroundColorTop.R / 255.0) + (0.7152 * BackGroundColorTop.G / 255.0) + (0.0722 * BackGroundColorTop.B / 255.0);
+                luminance *= 0.5;
 
                 // Déterminer la couleur du texte en fonction de la luminance
                 Color color = Colors.White;
-                if (luminanceTop > 0.5)
+                if (luminance > 0.5)
                 {
                     color = Colors.Black;
                 }
 
                 // Dessiner le texte au centre du backgound
 
-                FormattedText formattedText = new FormattedText("ncView", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Arial"), fullcoeff, new SolidColorBrush(color));
+                FormattedText formattedText = new FormattedText("ncView", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Arial"), textSize, new SolidColorBrush(color));
                 double x = (RenderSize.Width - formattedText.Width) / 2;
                 double y = (RenderSize.Height - formattedText.Height) / 2;
                 drawingContext.DrawText(formattedText, new Point(x, y));
@@ -737,11 +737,11 @@ namespace GarnoRen
                 //perform
                 try
                 {
-                    XmlSerializer serialiser = new XmlSerializer(typeof(List<ncTool>));
+                    XmlSerializer deserialiser = new XmlSerializer(typeof(List<ncTool>));
                     using (StreamReader reader = new StreamReader(CustomToolDbFile))
                     {
                         XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                        ToolDb = (List<ncTool>)serialiser.Deserialize(XmlReader.Create(reader, settings));
+                        ToolDb = (List<ncTool>)deserialiser.Deserialize(XmlReader.Create(reader, settings));
                     }
                 }
                 catch
@@ -801,8 +801,8 @@ namespace GarnoRen
         public List<int> GetToolCalls()
         {
             List<int> toolCalls = new List<int>();
-            foreach (ncTool ncTool in Job.ToolList) {
-                toolCalls.Add(ncTool.Nb);
+            foreach (ncTool tool in Job.ToolList) {
+                toolCalls.Add(tool.Nb);
             }
 
             return toolCalls;
@@ -1004,9 +1004,9 @@ namespace GarnoRen
             }
             if (line >= 0)
             {
-                ncMove G1 = Job.MoveList.Find(xx => xx.Line == line);
-                if (G1 != null)
-                    v.MoveGuid = G1.MoveGuid;
+                ncMove lineMove = Job.MoveList.Find(m => m.Line == line);
+                if (lineMove != null)
+                    v.MoveGuid = lineMove.MoveGuid;
             }
 
 
@@ -1034,9 +1034,9 @@ namespace GarnoRen
             }
             if (line >= 0)
             {
-                ncMove G1 = Job.MoveList.Find(xx => xx.Line == line);
-                if (G1 != null)
-                    v.MoveGuid = G1.MoveGuid;
+                ncMove lineMove = Job.MoveList.Find(m => m.Line == line);
+                if (lineMove != null)
+                    v.MoveGuid = lineMove.MoveGuid;
             }
 
             CurrentP = new ncCoord(x, y, z);
